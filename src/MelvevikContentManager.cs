@@ -125,7 +125,7 @@ public sealed class MelvevikContentManager : IMelvevikContentManager
                     WasRepaired: false,
                     active,
                     verification,
-                    installation: null);
+                    Reinstallation: null);
             }
 
             // Repair reinstalls from the cached package, so without it there is nothing to rebuild
