@@ -32,7 +32,7 @@ public static class MelvevikArchivePath
 
         var fullRoot = Path.GetFullPath(root);
         var fullPath = Path.GetFullPath(Path.Combine(fullRoot, archivePath));
-        if (!IsWithin(fullRoot, fullPath) || fullPath == fullRoot)
+        if (!IsWithin(fullRoot, fullPath))
         {
             throw new MelvevikPathException(
                 $"Archive path '{archivePath}' resolves outside its root.");
