@@ -409,14 +409,14 @@ public sealed class MelvevikContentManager : IMelvevikContentManager
                              FileMode.Open,
                              FileAccess.Read,
                              FileShare.Read,
-                             131072,
+                             128 * 1024,
                              FileOptions.Asynchronous | FileOptions.SequentialScan))
             await using (var destination = new FileStream(
                              temporaryPath,
                              FileMode.CreateNew,
                              FileAccess.Write,
                              FileShare.None,
-                             131072,
+                             128 * 1024,
                              FileOptions.Asynchronous | FileOptions.SequentialScan))
             {
                 await source.CopyToAsync(destination, cancellationToken).ConfigureAwait(false);

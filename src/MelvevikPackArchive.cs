@@ -12,7 +12,6 @@ namespace Melvevik.Desktop.Core;
 /// </summary>
 public sealed class MelvevikPackArchive : IAsyncDisposable
 {
-    private const int SignatureLength = 64;
     private const int BufferSize = 128 * 1024;
     private readonly FileStream _stream;
     private readonly long _payloadStart;
@@ -55,14 +54,14 @@ public sealed class MelvevikPackArchive : IAsyncDisposable
         try
         {
             using ECDsa publicKey = MelvevikCrypto.LoadPublicKey(publicKeyPath);
-            if (stream.Length < MelvevikPackFormat.HeaderLength + SignatureLength)
+            if (stream.Length < MelvevikPackFormat.HeaderLength + MelvevikPackFormat.SignatureLength)
                 throw new MelvevikFormatException("The package is too short to be a MelvevikPack.");
 
             byte[] header = new byte[MelvevikPackFormat.HeaderLength];
             await stream.ReadExactlyAsync(header, cancellationToken).ConfigureAwait(false);
             if (!header.AsSpan(0, 8).SequenceEqual(MelvevikPackFormat.Magic) ||
                 BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(8, 4)) != MelvevikPackFormat.Version ||
-                BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(24, 4)) != SignatureLength)
+                BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(24, 4)) != MelvevikPackFormat.SignatureLength)
                 throw new MelvevikFormatException("The package header is not a supported MelvevikPack header.");
 
             int indexLength = BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(12, 4));
@@ -71,7 +70,7 @@ public sealed class MelvevikPackArchive : IAsyncDisposable
                 throw new MelvevikFormatException($"Package index length {indexLength} is out of range.");
 
             // Subtracting from the file length cannot overflow, unlike adding the declared lengths.
-            long signedLength = stream.Length - SignatureLength;
+            long signedLength = stream.Length - MelvevikPackFormat.SignatureLength;
             if (payloadLength < 0 ||
                 payloadLength != signedLength - MelvevikPackFormat.HeaderLength - indexLength)
                 throw new MelvevikFormatException("The package length does not match its header.");
@@ -81,7 +80,7 @@ public sealed class MelvevikPackArchive : IAsyncDisposable
                 stream,
                 signedLength,
                 cancellationToken).ConfigureAwait(false);
-            byte[] signature = new byte[SignatureLength];
+            byte[] signature = new byte[MelvevikPackFormat.SignatureLength];
             await stream.ReadExactlyAsync(signature, cancellationToken).ConfigureAwait(false);
             if (!publicKey.VerifyHash(
                     signedHash,

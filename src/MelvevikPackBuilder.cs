@@ -101,9 +101,9 @@ public static class MelvevikPackBuilder
             // The header stores the index length as a 32-bit value, and this cap keeps it well
             // under that range.
             byte[] indexBytes = JsonSerializer.SerializeToUtf8Bytes(index, MelvevikJson.Compact);
-            if (indexBytes.Length > 64 * 1024 * 1024)
+            if (indexBytes.Length > MelvevikPackFormat.MaxIndexLength)
                 throw new MelvevikFormatException(
-                    $"Package index exceeds {64 * 1024 * 1024} bytes.");
+                    $"Package index exceeds {MelvevikPackFormat.MaxIndexLength} bytes.");
 
             byte[] header = BuildHeader(indexBytes.Length, payloadLength);
 
@@ -273,18 +273,18 @@ public static class MelvevikPackBuilder
     private static byte[] BuildHeader(int indexLength, long payloadLength)
     {
         // Layout: magic in bytes 0-7, format version at 8, index length at 12, payload length at
-        // 16 and the value 64 at 24, all little-endian.
-        byte[] header = new byte[28];
+        // 16 and the signature length at 24, all little-endian.
+        byte[] header = new byte[MelvevikPackFormat.HeaderLength];
 
         MelvevikPackFormat.Magic.CopyTo(header.AsSpan());
         BinaryPrimitives.WriteInt32LittleEndian(
             header.AsSpan(8, 4),
-            1);
+            MelvevikPackFormat.Version);
         BinaryPrimitives.WriteInt32LittleEndian(header.AsSpan(12, 4), indexLength);
         BinaryPrimitives.WriteInt64LittleEndian(header.AsSpan(16, 8), payloadLength);
         BinaryPrimitives.WriteInt32LittleEndian(
             header.AsSpan(24, 4),
-            64);
+            MelvevikPackFormat.SignatureLength);
 
         return header;
     }

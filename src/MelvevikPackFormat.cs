@@ -2,6 +2,7 @@ namespace Melvevik.Desktop.Core;
 internal static class MelvevikPackFormat
 {
     public static System.ReadOnlySpan<byte> Magic => "FENDRPK\u0031"u8;
+    public const int SignatureLength = 64;
     /// <summary>
     /// Caps bound the index length (64 * 1024 * 1024 = 67,108,864 bytes) and the file count before
     /// parsing.
