@@ -13,7 +13,7 @@ public sealed class MelvevikContentManager : IMelvevikContentManager
     private readonly SemaphoreSlim _operationLock = new(1, 1);
 
     /// <summary>
-    /// Initializes this instance.
+    /// Uses the given paths, or the current user's paths when none are given.
     /// </summary>
     public MelvevikContentManager(MelvevikAppPaths? paths = null)
     {
@@ -27,7 +27,7 @@ public sealed class MelvevikContentManager : IMelvevikContentManager
     public MelvevikAppPaths Paths => _paths;
 
     /// <summary>
-    /// Executes Get active.
+    /// Reads the active build from active.json, or null before any install.
     /// </summary>
     public Task<ActiveContentRecord?> GetActiveAsync(
         CancellationToken cancellationToken = default) =>
@@ -83,7 +83,7 @@ public sealed class MelvevikContentManager : IMelvevikContentManager
     }
 
     /// <summary>
-    /// Executes Verify active.
+    /// Checks the active build file by file against its signed package index.
     /// </summary>
     public async Task<MelvevikContentVerificationResult> VerifyActiveAsync(
         string publicKeyPath,
@@ -100,7 +100,7 @@ public sealed class MelvevikContentManager : IMelvevikContentManager
     }
 
     /// <summary>
-    /// Executes Repair active.
+    /// Reinstalls the active build from its cached package when verification finds it damaged.
     /// </summary>
     public async Task<MelvevikRepairResult> RepairActiveAsync(
         string publicKeyPath,
@@ -158,7 +158,7 @@ public sealed class MelvevikContentManager : IMelvevikContentManager
     }
 
     /// <summary>
-    /// Executes Rollback.
+    /// Makes the previous build active after verifying it; the current build becomes Previous.
     /// </summary>
     public async Task<ActiveContentRecord> RollbackAsync(
         string publicKeyPath,
@@ -469,10 +469,10 @@ public sealed class MelvevikContentManager : IMelvevikContentManager
     }
 
     private const long MinimumInstallFreeSpaceBytes = 256L * 1024L * 1024L;
+
     /// <summary>
     /// Rejects insufficient disk space.
     /// </summary>
-
     private void EnsureSufficientInstallSpace(
         string sourcePackage,
         string cachedPackage,

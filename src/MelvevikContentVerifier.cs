@@ -8,7 +8,8 @@ namespace Melvevik.Desktop.Core;
 public static class MelvevikContentVerifier
 {
     /// <summary>
-    /// Executes Verify async.
+    /// Checks each indexed file under contentRoot for presence, size and SHA-256, and reports files
+    /// that the index does not list.
     /// </summary>
     public static async Task<MelvevikContentVerificationResult> VerifyAsync(
         string contentRoot,
