@@ -1,4 +1,6 @@
 namespace Melvevik.Desktop.Core;
+public enum MelvevikFileIssueKind { Missing, SizeMismatch, HashMismatch, Unexpected, ReparsePoint, PackageInvalid }
+
 /// <summary>
 /// Path names the file the issue refers to, and Message carries the human-readable detail.
 /// </summary>

@@ -9,4 +9,3 @@ internal static class MelvevikPackFormat
     /// </summary>
     public const int Version = 1, HeaderLength = 28, MaxIndexLength = 64 * 1024 * 1024, MaxFileCount = 1_000_000;
 }
-public enum MelvevikFileIssueKind { Missing, SizeMismatch, HashMismatch, Unexpected, ReparsePoint, PackageInvalid }
